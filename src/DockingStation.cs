@@ -848,14 +848,13 @@ namespace ObdeDor
                 int numberOfPorts = ((children == null) ? 0 : children.Count);
                 foreach (var usbNode in Children)
                 {
-                    // A port beyond the live hub's port count fails the match. For hubs
-                    // MaybeNotExist is always false, so the other branch only clears the ID when
-                    // that is not the case.
+                    // A port beyond the live hub's port count fails the match, unless the node on
+                    // it may not exist: that is skipped, as on an empty port.
                     if (usbNode.PortNumber > numberOfPorts)
                     {
-                        if (MaybeNotExist)
+                        if (usbNode.MaybeNotExist)
                         {
-                            PnpDeviceId = string.Empty;
+                            usbNode.PnpDeviceId = string.Empty;
                         }
                         else
                         {

@@ -7,11 +7,8 @@ using System.IO;
 using System.Xml.XPath;
 
 using WDK.NET;
-using WDK.CFGMGR;
-using WDK.NET.Wireless;
 
 using Microsoft.Win32;
-using ObdeDor.Configuration;
 using System.Xml.Serialization;
 using System.Windows.Threading;
 

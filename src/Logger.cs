@@ -73,6 +73,7 @@ namespace ObdeDor
                         var packet = entry.ToPacket(this._tag);
                         this._logBuffer.Write(packet, 0, packet.Length);
                     }
+                    this._logQueue.Clear();
                     SendLogToServer();
                 }
             }

@@ -629,7 +629,15 @@ namespace ObdeDor
             }
             using (ZipArchive zip2 = ZipFile.Open(tmpFile, ZipArchiveMode.Update))
             {
-                zip2.ExtractToDirectory(di.FullName + "\\", true);
+                foreach (ZipArchiveEntry entry in zip2.Entries)
+                {
+                    string target = Path.Combine(di.FullName, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    if (entry.Name.Length > 0)
+                    {
+                        entry.ExtractToFile(target, true);
+                    }
+                }
             }
             return true;
         }

@@ -3,7 +3,7 @@ namespace ObdeDor
     internal class MonotorLogEntry : DockWorksLogEntry
     {
         public MonotorLogEntry(DockWorks.MonitorDescriptor monitor, bool inserted)
-            : base(inserted ? LogEntryType.DeviceArrived : LogEntryType.DeviceRemoved)
+            : base(inserted ? LogEntryType.DeviceInserted : LogEntryType.DeviceRemoved)
         {
             this.TypeProperty = "Monitor";
             this.ManufacturerProperty = monitor.Manufacturer;

@@ -5,14 +5,14 @@ namespace ObdeDor
     internal class NetworkAdapterLogEntry : DockWorksLogEntry
     {
         public NetworkAdapterLogEntry(NetworkManager.NetworkAdapterDescriptor adapter, bool inserted)
-            : base(inserted ? LogEntryType.DeviceArrived : LogEntryType.DeviceRemoved)
+            : base(inserted ? LogEntryType.DeviceInserted : LogEntryType.DeviceRemoved)
         {
             switch (adapter.Type)
             {
                 case WDK.NET.NetworkAdapterType.Ethernet:
                     this.TypeProperty = "Ethernet";
                     break;
-                case WDK.NET.NetworkAdapterType.WiFi:
+                case WDK.NET.NetworkAdapterType.Wifi:
                     this.TypeProperty = "WiFi";
                     break;
                 case WDK.NET.NetworkAdapterType.Bluetooth:

@@ -1723,7 +1723,7 @@ namespace ObdeDor
 
             bool ret = false;
 
-            int MaxRetryTime = 0;
+            int MaxRetryTime = 5;
 
             int x = 1;
 

@@ -5,7 +5,7 @@ namespace ObdeDor
     internal class UsbLogEntry : DockWorksLogEntry
     {
         public UsbLogEntry(bool inserted)
-            : base(inserted ? LogEntryType.DeviceArrived : LogEntryType.DeviceRemoved) 
+            : base(inserted ? LogEntryType.DeviceInserted : LogEntryType.DeviceRemoved) 
         {
             this.PortProperty = "USB";
         }
