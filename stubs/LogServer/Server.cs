@@ -136,12 +136,9 @@ namespace LogServer
                     new Thread(() => Read(client)) { IsBackground = true, Name = "LogServer read" }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
                 // Stopped.
-            }
-            catch (ObjectDisposedException)
-            {
             }
         }
 
@@ -177,11 +174,9 @@ namespace LogServer
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // Dropped.
             }
             finally
             {

@@ -130,14 +130,14 @@ namespace ObdeDor.Tests
         }
 
         [Fact]
-        public void EnableDisableNetworkAdapterGivesUpOnAnAdapterThatDoesNotAnswer()
+        public async Task EnableDisableNetworkAdapterGivesUpOnAnAdapterThatDoesNotAnswer()
         {
             var networkManager = new NetworkManager(new DummyDockWorksLogger());
 
             var call = Task.Run(() => networkManager.EnableDisableNetworkAdapter("GONE", "Enable"));
 
-            Assert.True(call.Wait(5000), "the retries end");
-            Assert.False(call.Result);
+            Assert.Same(call, await Task.WhenAny(call, Task.Delay(5000)));
+            Assert.False(await call);
         }
     }
 }
