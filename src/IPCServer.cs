@@ -16,7 +16,7 @@ namespace ObdeDor
         private readonly object _lock = new object();
         private Thread _thread;
         private NamedPipeServerStream _pipe;
-        private bool _stopping;
+        private volatile bool _stopping;
 
         public event RemoteMessage.MessageReceivedEventHandler MessageReceived;
 
@@ -70,7 +70,8 @@ namespace ObdeDor
                         _pipe = null;
                         return;
                     }
-                    pipe = _pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    // Any number of instances: a restarting program overlaps the one that ends.
+                    pipe = _pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 }
 
                 try
@@ -96,8 +97,9 @@ namespace ObdeDor
                         }
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                catch (Exception ex) when (_stopping || ex is IOException)
                 {
+                    // Once stopping, whatever the disposed pipe throws ends the wait or the read.
                     if (!_stopping)
                     {
                         Debug.w(ex.ToString());

@@ -54,6 +54,22 @@ namespace ObdeDor.Tests
         }
 
         [Fact]
+        public void OptionalDevicePluggedLaterIsTakenAsPartOfTheDock()
+        {
+            PlayLaptop(DockHub(cardReader: false));
+            PlugDockEthernet();
+            StartDockWorks();
+
+            PlayLaptop(DockHub(plugged: Device(4, 0x0781, 0x5581, "Stick", "DiskDrive")));
+            Eventually(() => EntriesAbout("Stick").Length == 1, "the stick is logged");
+            Assert.Empty(EntriesAbout("DockCardReader"));
+
+            PlayLaptop();
+            DeviceEvents.Flush();
+            Assert.Equal(1, Removed);
+        }
+
+        [Fact]
         public void ThunderboltDockIsDetectedThroughTheAncestorItSharesWithItsEthernet()
         {
             const string tbRootHub = @"USB\ROOT_HUB30\TB";
