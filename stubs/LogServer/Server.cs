@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -158,8 +159,8 @@ namespace LogServer
                         int length = (data[1] << 8) | data[2];
                         byte[] payload = data.GetRange(HEADER_LENGTH, length).ToArray();
                         var packet = new Packet { Type = data[0], Text = Encoding.UTF8.GetString(payload) };
-                        byte[] check = Frame(packet.Type, packet.Text);
-                        bool fits = check[3] == data[3] && check[4] == data[4];
+                        int sum = payload.Sum(b => b);
+                        bool fits = data[3] == (byte)sum && data[4] == (byte)~sum;
                         data.RemoveRange(0, HEADER_LENGTH + length);
                         if (!fits)
                         {
