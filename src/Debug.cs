@@ -154,9 +154,11 @@ namespace ObdeDor
                     objStreamWriter = File.AppendText(strLogFilePath);
                 }
 
-                LogWrite(objStreamWriter, strValue, arg);
-                objStreamWriter.Flush();
-                objStreamWriter.Close();
+                using (objStreamWriter)
+                {
+                    LogWrite(objStreamWriter, strValue, arg);
+                    objStreamWriter.Flush();
+                }
             }
             catch (Exception)
             {

@@ -238,7 +238,7 @@ namespace ObdeDor
                         }
                         catch (Exception ex)
                         {
-                            Debug.w(ex.ToString());
+                            Debug.w("{0}", ex.ToString());
                         }
                         // Set only after the Thunderbolt check, so a rejected candidate never
                         // leaves an ancestor ID behind.
@@ -642,9 +642,8 @@ namespace ObdeDor
                 }
                 if (sb.Length > 0)
                 {
-                    // Removes the trailing newline. With AppendLine writing CRLF, only the LF is
-                    // dropped and a CR is left.
-                    sb.Length -= 1;
+                    // Removes the trailing newline.
+                    sb.Length -= Environment.NewLine.Length;
                 }
                 return sb.ToString();
             }

@@ -102,7 +102,7 @@ namespace ObdeDor
                     // Once stopping, whatever the disposed pipe throws ends the wait or the read.
                     if (!_stopping)
                     {
-                        Debug.w(ex.ToString());
+                        Debug.w("{0}", ex.ToString());
                     }
                 }
             }

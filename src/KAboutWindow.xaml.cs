@@ -68,9 +68,11 @@ namespace ObdeDor
                 KMessageBox.Show(this, (string)Application.Current.FindResource("str_NETWORK_RESOURCE_UNAVAILABLE_PLEASE_TRY_AGAIN_LATER"), "", MessageBoxButton.OK);
                 return;
             }
-            catch (FormatException ex)
+            // What the version file holds is no version.
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
             {
                 Console.WriteLine(ex.Message);
+                KMessageBox.Show(this, (string)Application.Current.FindResource("str_NETWORK_RESOURCE_UNAVAILABLE_PLEASE_TRY_AGAIN_LATER"), "", MessageBoxButton.OK);
                 return;
             }
 
@@ -91,19 +93,20 @@ namespace ObdeDor
                             {
                                 using ( var installProcess = new System.Diagnostics.Process() )
                                 {
+                                    // Once the installer runs, the program ends, with no patch or
+                                    // restart of its own.
                                     try
                                     {
                                         installProcess.StartInfo.FileName = path;
                                         installProcess.Start();
                                         installProcess.Close();
+                                        Application.Current.Shutdown();
+                                        return;
                                     }
                                     catch ( Exception ex)
                                     {
                                         System.Console.WriteLine(ex.Message);
-                                    }
-                                    finally
-                                    {
-                                        Application.Current.Shutdown();
+                                        KMessageBox.Show(this, ex.Message, title, MessageBoxButton.OK);
                                     }
                                 }                                
                             }
@@ -120,9 +123,8 @@ namespace ObdeDor
                 KMessageBox.Show(this, (string)Application.Current.FindResource("str_NO_UPDATE_AVAIABLE"), title, MessageBoxButton.OK);
             }
 
-            if ( withDockPatchUpdate )
+            if ( withDockPatchUpdate && MainWindow.UpgradePatch() )
             {
-                MainWindow.UpgradePatch();
                 MainWindow.RestartMyself();
             }           
         }
@@ -151,14 +153,12 @@ namespace ObdeDor
                     installProcess.StartInfo.FileName = path;
                     installProcess.Start();
                     installProcess.Close();
+                    Application.Current.Shutdown();
                 }
                 catch ( Exception ex )
                 {
                     System.Console.WriteLine(ex.Message);
-                }
-                finally
-                {
-                    Application.Current.Shutdown();
+                    KMessageBox.Show(this, ex.Message, "", MessageBoxButton.OK);
                 }
             }           
         }

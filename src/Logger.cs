@@ -197,7 +197,9 @@ namespace ObdeDor
                 }
 
                 this._socketToken = null;
+                this._socketSendAsyncEventArgs.Dispose();
                 this._socketSendAsyncEventArgs = null;
+                this._socketReceiveAsyncEventArgs.Dispose();
                 this._socketReceiveAsyncEventArgs = null;
 
                 this._logBuffer.Dispose();
@@ -210,6 +212,9 @@ namespace ObdeDor
 
         private void CloseSocket(bool reconnect)
         {
+            // A socket that never connected leaves the Connected entry of its attempt waiting
+            // in the buffer, so the next attempt needs no other.
+            bool connected = this._socketStatus != SocketStatus.Connecting;
             try { this._socket.Shutdown(SocketShutdown.Send); }
             catch { }
             this._socket.Close();
@@ -220,8 +225,7 @@ namespace ObdeDor
 
             if (reconnect)
             {
-                var entry = new ConnectedLogEntry();
-                var packet = entry.ToPacket(this._tag);
+                var packet = connected ? new ConnectedLogEntry().ToPacket(this._tag) : new byte[0];
                 var buffer = new byte[packet.Length + this._socketSendAsyncEventArgs.Count + this._logBuffer.Length];
 
                 Buffer.BlockCopy(packet, 0, buffer, 0, packet.Length);
@@ -412,7 +416,7 @@ namespace ObdeDor
 
             try
             {
-                while (!this._socket.ReceiveAsync(this._socketReceiveAsyncEventArgs))
+                if (!this._socket.ReceiveAsync(this._socketReceiveAsyncEventArgs))
                 {
                     var err = this._socketReceiveAsyncEventArgs.SocketError;
 
@@ -429,7 +433,9 @@ namespace ObdeDor
                         return;//error
                     }
 
-                    Debug.d("discard data that should not be received");
+                    // Received at once: handled as a completed receive, outside this lock.
+                    var receiveArgs = this._socketReceiveAsyncEventArgs;
+                    Task.Run(() => SocketAsyncEventArgs_Completed(this._socket, receiveArgs));
                 }
 
                 succeeded = true;
@@ -472,6 +478,7 @@ namespace ObdeDor
                         Debug.w("SendAsync: {0}", this._socketSendAsyncEventArgs.SocketError.ToString());
                         return;
                     }
+                    this._socketSendAsyncEventArgs.SetBuffer(null, 0, 0);
                 }
                 else
                 {

@@ -486,9 +486,8 @@ namespace ObdeDor
                     });
                 }
                 // check whether to update patch
-                if (needPatch == true)
+                if (needPatch == true && UpgradePatch())
                 {
-                    UpgradePatch();
                     RestartMyself();
                 }
             }
@@ -597,9 +596,10 @@ namespace ObdeDor
             }
             catch (Exception ex)
             {
-                Debug.w(ex.ToString());
+                Debug.w("{0}", ex.ToString());
             }
-            vCurrPatchVer = new Version(read);
+            // Without the info file, any patch is newer.
+            vCurrPatchVer = new Version(read ?? "0.0");
         }
         public static bool UpgradePatch()
         {
@@ -627,17 +627,31 @@ namespace ObdeDor
                     return false;
                 }
             }
-            using (ZipArchive zip2 = ZipFile.Open(tmpFile, ZipArchiveMode.Update))
+            // A failed download leaves no archive to read: nothing is patched.
+            try
             {
-                foreach (ZipArchiveEntry entry in zip2.Entries)
+                using (ZipArchive zip2 = ZipFile.Open(tmpFile, ZipArchiveMode.Read))
                 {
-                    string target = Path.Combine(di.FullName, entry.FullName);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    if (entry.Name.Length > 0)
+                    foreach (ZipArchiveEntry entry in zip2.Entries)
                     {
-                        entry.ExtractToFile(target, true);
+                        // An entry whose path leads out of Models/ is not extracted.
+                        string target = Path.GetFullPath(Path.Combine(di.FullName, entry.FullName));
+                        if (!target.StartsWith(di.FullName + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (entry.Name.Length > 0)
+                        {
+                            entry.ExtractToFile(target, true);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Extract patch file failed...");
+                return false;
             }
             return true;
         }
@@ -650,14 +664,15 @@ namespace ObdeDor
             processInfo.Arguments = "/restart";
             processInfo.Verb = "runas";
 
+            // The program ends only once its new instance has started.
             try
             {
                 Process.Start(processInfo);
+                Environment.Exit(0);
             }
             catch
             {
             }
-            Environment.Exit(0);
         }
     }
 }

@@ -416,13 +416,15 @@ namespace ObdeDor
                     if (value != this._ethernetPnpDeviceIdOnDockingStation)
                     {
                         // The old port is treated as removed, which undoes any switch made through
-                        // it before the new id is adopted.
+                        // it before the new id is adopted. The adapter is still there, so it stays
+                        // tracked.
                         if (!string.IsNullOrEmpty(this._ethernetPnpDeviceIdOnDockingStation))
                         {
                             var adapter = this._netAdapters.Find(x => x.PnpDeviceId == this._ethernetPnpDeviceIdOnDockingStation);
                             if (adapter != null)
                             {
                                 this.NetworkAdapterManager_NetworkAdapterRemoved(this._netAdapterManager, adapter);
+                                this._netAdapters.Add(adapter);
 
                                 Debug.t("{0} (on docking station): removed", adapter.Caption);
 
@@ -1080,7 +1082,12 @@ namespace ObdeDor
                                 return;
                             }
 
+                            // The enabled query may fail: a later event will retry.
                             var enabled = adapter.IsEnabled();
+                            if (enabled == null)
+                            {
+                                return;
+                            }
                             if (enabled.Value)
                             {
                                 this._macAddressOnMotherboard = adapter.PermanentMac;
@@ -1162,7 +1169,7 @@ namespace ObdeDor
                             if (adapter.DeviceId == this._wifiDeviceIdOnMotherboard)
                             {
                                 var enabled = adapter.IsEnabled();
-                                if (enabled.Value)
+                                if (enabled == true)
                                 {
                                     NetworkAdapter.Disable(adapter.DeviceId);
                                     Debug.d("force to disable {0}", adapter.Caption);
@@ -1176,7 +1183,7 @@ namespace ObdeDor
                                 if (this._macCloneEnabled || string.IsNullOrEmpty(this._wifiDeviceIdOnMotherboard))
                                 {
                                     var enabled = adapter.IsEnabled();
-                                    if (enabled.Value)
+                                    if (enabled == true)
                                     {
                                         NetworkAdapter.Disable(adapter.DeviceId);
                                         Debug.d("force to disable {0}", adapter.Caption);
@@ -1575,8 +1582,9 @@ namespace ObdeDor
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
                     writer.Write(enabled ? "Enable" : "Disable");
-                    // Flush(true) writes to disk before the rename. The writer is still open, so
-                    // its buffered text may be flushed only when it is disposed.
+                    // The writer's text goes to the stream, and Flush(true) writes it to disk
+                    // before the rename.
+                    writer.Flush();
                     stream.Flush(true);
                 }
             }

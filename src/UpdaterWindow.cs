@@ -69,12 +69,12 @@ namespace ObdeDor
                 }
                 else if (e.Error != null)
                 {
-                    Debug.w(e.Error.ToString());
+                    Debug.w("{0}", e.Error.ToString());
                 }
             }
             catch (Exception ex)
             {
-                Debug.w(ex.ToString());
+                Debug.w("{0}", ex.ToString());
             }
             Close();
         }
